@@ -38,6 +38,7 @@ static class Launcher {
 			var p=SafeFiles.Child(release,row.Substring(66),false);
 			allowed.Add(p,row.Substring(0,64));
 		}
+		CheckExtras(new DirectoryInfo(release),allowed);
 		foreach(var item in allowed){
 			// Turns the full path back into a lowercase slash path, e.g.
 			// release\runtime\python.exe becomes runtime/python.exe, so it can match the fixed
@@ -73,7 +74,7 @@ static class Launcher {
 		bool created;
 		// Test modes use their own mutex name, so a self-test can run beside an open desktop copy;
 		// a second copy of the same kind exits with 2.
-		using(var instance=new Mutex(true,args.Length==1&&(args[0]=="--self-test"||args[0]=="--smoke-test")?"Local\\ObriRen-Satis-Self-Test":"Local\\ObriRen-Satis-Desktop-User",out created)){
+		using(var instance=new Mutex(true,args.Length==1&&(args[0]=="--self-test"||args[0]=="--smoke-test")?"Local\\ObriRen-Satis-Self-Test":"Local\\AdliRota-Satis-Desktop-User",out created)){
 			if(!created){MessageBox.Show("ObriRen zaten açık. Önce açık pencereyi kapatın.","ObriRen");return 2;}
 			try{
 				var current=File.ReadAllText(Path.Combine(root,"current.txt")).Trim();
@@ -83,7 +84,7 @@ static class Launcher {
 				var release=SafeFiles.Child(root,current,true);
 				var mode=args.Length>0?args[0]:"";
 				if(mode!=""&&mode!="--client"&&mode!="--migrate"&&mode!="--self-test"&&mode!="--smoke-test")throw new IOException("Geçersiz başlatma seçeneği.");
-				var local=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ObriRenSatis");
+				var local=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"AdliRotaSatis");
 				// Hashing is skipped only on a plain start while none of the three user-data files
 				// exists; any mode argument always forces Verify.
 				bool noData=mode==""&&!File.Exists(Path.Combine(local,"hukuk.db"))&&!File.Exists(Path.Combine(local,"obriren_database.enc"))&&!File.Exists(Path.Combine(local,"office_location.json"));
@@ -94,7 +95,7 @@ static class Launcher {
 				// bytecode writing; the mode goes on to the script unchanged.
 				var info=new ProcessStartInfo(python,"-I -B \""+script+"\" "+mode);
 				info.UseShellExecute=false;info.CreateNoWindow=true;info.WorkingDirectory=release;
-				info.EnvironmentVariables["OBRIREN_DATA_HOME"]=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ObriRenSatis");
+				info.EnvironmentVariables["OBRIREN_DATA_HOME"]=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"AdliRotaSatis");
 				using(var p=Process.Start(info)){p.WaitForExit();return p.ExitCode;}
 			}catch(Exception ex){
 				// Test modes report on standard error, while a desktop start shows a dialog; both
