@@ -123,3 +123,14 @@ internal sealed class DataChoiceForm : Form
         Controls.Add(button);
     }
 }
+
+/// <summary>
+/// What the maintenance dialog asks for. Cancel comes first, so a dialog closed with its title-bar X
+/// leaves Action at its default and Main reads that as Cancel.
+/// </summary>
+internal enum MaintenanceAction { Cancel, Repair, Modify, Remove }
+
+/// <summary>
+/// What the data-choice dialog asks for; Cancel is the default for the same reason.
+/// </summary>
+internal enum DataChoice { Cancel, KeepSettings, DeleteSettings }
