@@ -95,7 +95,7 @@ static class Launcher {
 				// bytecode writing; the mode goes on to the script unchanged.
 				var info=new ProcessStartInfo(python,"-I -B \""+script+"\" "+mode);
 				info.UseShellExecute=false;info.CreateNoWindow=true;info.WorkingDirectory=release;
-				info.EnvironmentVariables["OBRIREN_DATA_HOME"]=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"AdliRotaSatis");
+				info.EnvironmentVariables["OBRIREN_DATA_HOME"]=local;
 				using(var p=Process.Start(info)){p.WaitForExit();return p.ExitCode;}
 			}catch(Exception ex){
 				// Test modes report on standard error, while a desktop start shows a dialog; both
