@@ -80,6 +80,7 @@ public class CommandTests {
     [Theory]
     [InlineData("changed runtime", "Kritik program dosyası değiştirilmiş: python.exe")]
     [InlineData("unlisted library", "Tanımsız program dosyası: extra.dll")]
+    [InlineData("unlisted changed code", "Kritik program dosyası değiştirilmiş: obriren.code")]
     [InlineData("release outside releases/", "Kurulum yolu geçersiz.")]
     public void SelfTestRefusesAnUntrustedRelease(string change, string message) {
         using var machine = new Machine();
@@ -87,6 +88,7 @@ public class CommandTests {
         var release = Machine.Release(root);
         if (change == "changed runtime") File.AppendAllText(Path.Combine(release, "runtime", "python.exe"), "x");
         if (change == "unlisted library") File.WriteAllText(Path.Combine(release, "extra.dll"), "");
+        if (change == "unlisted changed code") File.WriteAllText(Path.Combine(release, "obriren.code"), "changed");
         if (change == "release outside releases/") File.WriteAllText(Path.Combine(root, "current.txt"), "releases/../releases/" + Path.GetFileName(release));
 
         var run = machine.Run(Path.Combine(root, "AdliRota.exe"), "--self-test");

@@ -19,7 +19,7 @@ using System.Windows.Forms;
 static class Launcher {
     /// <summary>
     /// Expected lowercase SHA-256 hex of obriren.code; Verify compares that file against this
-    /// value instead of its hash-list entry.
+    /// value instead of its hash-list entry, and also when the list has no row for it.
     /// </summary>
     internal const string ProtectedCodeHash = "29c3c9a6b2553bf8a446adef877129b988a245174a3f30518a2b6680911da07e";
 
@@ -39,6 +39,8 @@ static class Launcher {
 			allowed.Add(p,row.Substring(0,64));
 		}
 		CheckExtras(new DirectoryInfo(release),allowed);
+		var code=SafeFiles.Child(release,"obriren.code",false);
+		if(File.Exists(code)&&!allowed.ContainsKey(code))allowed.Add(code,ProtectedCodeHash);
 		foreach(var item in allowed){
 			// Turns the full path back into a lowercase slash path, e.g.
 			// release\runtime\python.exe becomes runtime/python.exe, so it can match the fixed
