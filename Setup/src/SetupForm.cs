@@ -50,7 +50,7 @@ internal sealed class SetupForm : Form
     SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
     DoubleBuffered = true;
     SuspendLayout();
-    Text = "AdliRota Kurulum • 6.0.68";
+    Text = "AdliRota Kurulum • " + Installer.Version;
     ClientSize = new Size(650, 355); StartPosition = FormStartPosition.CenterScreen;
     FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; Font = new Font("Segoe UI", 10);
     BackColor = Color.White;

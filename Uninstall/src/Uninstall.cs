@@ -25,7 +25,7 @@ internal static class Uninstall
             bool testing = args.Length == 1 && args[0] == "--test";
             // The comparison is exact with no trimming, so even a trailing newline in the marker
             // file stops the tool.
-            if (File.ReadAllText(Path.Combine(root, ".adlirota-managed")) != "ADLIROTA-MANAGED-SETUP-v1") throw new IOException("Kurulum işareti doğrulanamadı.");
+            if (File.ReadAllText(Path.Combine(root, ".adlirota-managed")) != Installer.Marker) throw new IOException("Kurulum işareti doğrulanamadı.");
             bool created;
             using (System.Threading.Mutex mutex = new System.Threading.Mutex(true, "Local\\AdliRota-Satis-Desktop-User", out created))
             {
@@ -131,7 +131,7 @@ internal static class Uninstall
             {
                 SafeFiles.NoLinks(r);
                 string marker = Path.Combine(r, ".adlirota-release"), manifest = Path.Combine(r, "adlirota.check");
-                if (!File.Exists(marker) || File.ReadAllText(marker) != "ADLIROTA-MANAGED-SETUP-v1" || !File.Exists(manifest)) continue;
+                if (!File.Exists(marker) || File.ReadAllText(marker) != Installer.Marker || !File.Exists(manifest)) continue;
                 foreach (string path in File.ReadAllLines(manifest))
                 {
                     // A line must be at least 67 characters long, and the text from index 66 on is
