@@ -41,8 +41,8 @@ internal static class Installer {
     /// </summary>
     internal static string FindLauncher(string root) {
         if (!Directory.Exists(root)) return null;
-        string ustControl = Path.Combine(root, "AdliRota.exe");
-        if (File.Exists(ustControl)) return ustControl;
+        string launcher = Path.Combine(root, "AdliRota.exe");
+        if (File.Exists(launcher)) return launcher;
         var files = Array.FindAll(Directory.GetFiles(root, "AdliRota_*.exe"), delegate(string p) {
             var f = Path.GetFileName(p);
             return !f.StartsWith("AdliRota_Kaldir_", StringComparison.OrdinalIgnoreCase);

@@ -16,9 +16,8 @@ static class SafeFiles {
 	/// </summary>
 	internal static string Full(string path){return Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);}
 	internal static void NoLinks(string path){
-		var existing=Full(path);
 		// Climbs from the path to the drive root and skips parts that do not exist.
-		for(var d=existing;!string.IsNullOrEmpty(d);d=Path.GetDirectoryName(d))
+		for(var d=Full(path);!string.IsNullOrEmpty(d);d=Path.GetDirectoryName(d))
 			if((Directory.Exists(d)||File.Exists(d))&&(File.GetAttributes(d)&FileAttributes.ReparsePoint)!=0)throw new IOException("Bağlantı/junction içeren kurulum yolu kullanılamaz: "+d);
 	}
 	internal static string Child(string root,string relative,bool checkLinks=true){

@@ -20,10 +20,9 @@ internal static class SafeFiles
 
     internal static void NoLinks(string path)
     {
-        string current = Full(path);
         // The walk stops when GetDirectoryName returns null at the drive root; paths that do not
         // exist are simply skipped.
-        for (string item = current; !string.IsNullOrEmpty(item); item = Path.GetDirectoryName(item))
+        for (string item = Full(path); !string.IsNullOrEmpty(item); item = Path.GetDirectoryName(item))
         {
             if ((Directory.Exists(item) || File.Exists(item)) && (File.GetAttributes(item) & FileAttributes.ReparsePoint) != 0)
                 throw new IOException("Bağlantı/junction içeren kurulum yolu kullanılamaz: " + item);
